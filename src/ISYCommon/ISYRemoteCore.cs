@@ -1,6 +1,5 @@
 namespace ISYCommon
 {
-    using CodecoreTechnologies.Elve.DriverFramework.Server;
     using CodecoreTechnologies.Elve.DriverFramework.Scripting;
     using System;
     using System.Collections;

@@ -538,6 +538,10 @@ namespace ISYCommon
 		/// per signal.
 		/// </summary>
 		internal EventWaitHandle CommandCompleteEvent = new AutoResetEvent(false);
+		/// <summary>
+		/// Waited on by isy_watchdog, which raises its timeout when no signal comes in time.
+		/// </summary>
+		internal EventWaitHandle WatchdogEvent = new AutoResetEvent(false);
 		
 		private ArrayList m_controls   = new ArrayList(); 
 		/// <summary>

@@ -77,6 +77,33 @@ namespace ISYCommon
       ISY_POWER_TPW = 1
     };
 
+    // Weather field indexes, as the weather events number them; WEATHER_ERROR is no field
+    public enum weather_data_t
+    {
+      WEATHER_ERROR = 0,
+      WEATHER_TEMPERATURE,
+      WEATHER_TEMPERATUREHIGH,
+      WEATHER_TEMPERATURELOW,
+      WEATHER_FEELSLIKE,
+      WEATHER_TEMPERATURERATE,
+      WEATHER_HUMIDITY,
+      WEATHER_HUMIDITYRATE,
+      WEATHER_PRESSURE,
+      WEATHER_PRESSURERATE,
+      WEATHER_DEWPOINT,
+      WEATHER_WINDSPEED,
+      WEATHER_AVGWINDSPEED,
+      WEATHER_WINDDIRECTION,
+      WEATHER_AVGWINDDIRECTION,
+      WEATHER_GUST,
+      WEATHER_GUSTDIRECTION,
+      WEATHER_RAIN,
+      WEATHER_LIGHT,
+      WEATHER_LIGHTRATE,
+      WEATHER_RAINRATE,
+      WEATHER_MAXRAINRATE = 21
+    };
+
     // Pseudo data, these provide a way to control the behavior of this node
     private string m_isy_name;      // The name as it shows on the ISY
     private string m_name;          // The name we use

@@ -4,7 +4,6 @@ using ISYCommon;
 using CodecoreTechnologies.Elve.DriverFramework;
 using CodecoreTechnologies.Elve.DriverFramework.Scripting;
 using CodecoreTechnologies.Elve.DriverFramework.DriverInterfaces;
-using CodecoreTechnologies.Elve.DriverFramework.DriverHooks;
 using System.Linq;
 using System.IO;
 

@@ -1,11 +1,9 @@
 namespace ISYDriver {
     using System.Xml.Serialization;
-    using CodecoreTechnologies.Elve.DriverFramework.DeviceData;
 
 
     using System.Net.Sockets;
     using CodecoreTechnologies.Elve.DriverFramework;
-    using CodecoreTechnologies.Elve.DriverFramework.Server;
 
     using ISYCommon;
     using CodecoreTechnologies.Elve.DriverFramework.Scripting;
