@@ -745,6 +745,8 @@ namespace ISYCommon
 			{
 				isy_logger.WriteEntry(isy.DEBUG2, "Failed to abort subscription thread.");
 			}
+			m_queue.Shutdown();
+			c_queue.Shutdown();
 			
 			nodelist_in_use.WaitOne();                                            
 			isy_node.Clear();

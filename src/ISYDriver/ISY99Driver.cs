@@ -968,6 +968,7 @@ namespace ISYDriver
             
             m_isy_info.Username = m_username;
             m_isy_info.Password = m_password;
+            m_isy_info.SceneTracking = m_scene_tracking;
 
             // The controller object may not take the address from its constructor, so the
             // configured address is applied explicitly when it is empty.
@@ -1022,6 +1023,7 @@ namespace ISYDriver
         {
             m_isy_info.Stop();
             m_isy_info = null;
+            isy_logger.RemoveClient(new isy_logger.EventClientEx(log_handler));
         }
 
         #region SETTINGS

@@ -50,18 +50,18 @@ namespace ISYDriver.Tests
             return file;
         }
 
-        public static void WaitFor(Func<bool> condition)
+        public static void WaitFor(Func<bool> condition, int seconds = 15)
         {
-            for (int i = 0; i < 150 && !condition(); i++) Thread.Sleep(100);
+            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
             Assert.True(condition());
         }
 
         /// <summary>
         /// Waits until the controller has received this command, given as "control action node".
         /// </summary>
-        public void WaitForCommand(string command)
+        public void WaitForCommand(string command, int seconds = 15)
         {
-            WaitFor(() => Controller.Received.Contains(command));
+            WaitFor(() => Controller.Received.Contains(command), seconds);
         }
 
         public IEnumerable<DevicePropertyChange> Changes(string property)
