@@ -398,7 +398,7 @@ namespace ISYDriver
                 if (dev_node.Status == "0")
                 {
                     control = "DON";
-                    action = dev_node.OnLevelStr;
+                    action = dev_node.OnLevel.ToString();
                 }
                 else
                 {
@@ -447,7 +447,7 @@ namespace ISYDriver
             {
                 // Turning on by name sends the device's own on-level. Turning on by ID sends DON
                 // with an empty action.
-                action = dev_node.OnLevelStr;
+                action = dev_node.OnLevel.ToString();
               
                 isy_logger.WriteEntry(NOTICE, "Sending " + control + " " + action + " to " + dev_node.FullName);
 
@@ -629,7 +629,7 @@ namespace ISYDriver
                 if (dev_node.Status == "0")
                 {
                     control = "DON";
-                    action = dev_node.OnLevelStr;
+                    action = dev_node.OnLevel.ToString();
                 }
                 else
                 {
@@ -676,7 +676,7 @@ namespace ISYDriver
             
             if (dev_node.Name != "")
             {
-                action = dev_node.OnLevelStr;
+                action = dev_node.OnLevel.ToString();
                 m_isy_info.Control(ref dev_node, ref control, ref action);
             }
         }
@@ -823,6 +823,7 @@ namespace ISYDriver
                     }
 
                     DevicePropertyChangeNotification("SceneLevels", index, percent);
+                    DevicePropertyChangeNotification("SceneStatus", index, percent > 0);
                     
                     break;
                 // Weather readings are pushed to variables rather than through property
@@ -924,6 +925,7 @@ namespace ISYDriver
             switch (e.Reason)
             {
                 case ("add"):
+                    m_isy_info.SetID(e.Node, id, 0);
                     SetVariable(prefix + "alias", e.Node.Name);
                     SetVariable(prefix + "id", e.Node.Address);
                     SetVariable(prefix + "model", e.Node.Category.ToString());
