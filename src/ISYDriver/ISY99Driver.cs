@@ -797,15 +797,15 @@ namespace ISYDriver
                             DevicePropertyChangeNotification("ThermostatCurrentHumidities", index, e.Node.Thermostat.Humidity);
                             break;
                         case("CoolSP"):
-                            DevicePropertyChangeNotification("ThermostatCurrentCoolSetPoints", index, e.Node.Thermostat.CoolSetPoint);
+                            DevicePropertyChangeNotification("ThermostatCurrentCoolSetpoints", index, e.Node.Thermostat.CoolSetPoint);
                             break;
                         case("HeatSP"):
-                            DevicePropertyChangeNotification("ThermostatCurrentHeatSetPoints", index, e.Node.Thermostat.HeatSetPoint);
+                            DevicePropertyChangeNotification("ThermostatCurrentHeatSetpoints", index, e.Node.Thermostat.HeatSetPoint);
                             break;
                         // A combined set-point update reports both the heat and the cool values.
                         case("SetPoint"):
-                            DevicePropertyChangeNotification("ThermostatCurrentHeatSetPoints", index, e.Node.Thermostat.HeatSetPoint);
-                            DevicePropertyChangeNotification("ThermostatCurrentCoolSetPoints", index, e.Node.Thermostat.CoolSetPoint);
+                            DevicePropertyChangeNotification("ThermostatCurrentHeatSetpoints", index, e.Node.Thermostat.HeatSetPoint);
+                            DevicePropertyChangeNotification("ThermostatCurrentCoolSetpoints", index, e.Node.Thermostat.CoolSetPoint);
                             break;
                         case("Mode"):
                             DevicePropertyChangeNotification("ThermostatModes", index, e.Node.Thermostat.Mode);
@@ -1526,9 +1526,9 @@ namespace ISYDriver
 
             if (!dev_node.Empty)
             {
-                // The set point is doubled before sending, so 70 is sent as "140". The text
-                // follows the current culture's ToString format.
-                action = ((double)sp * 2.0).ToString();
+                // The set point is handed over in degrees; isy.Control doubles it into raw units,
+                // so 70 is sent as "140". The text follows the current culture's ToString format.
+                action = ((double)sp).ToString();
                 m_isy_info.Control(ref dev_node, ref control, ref action);
             }
         }
@@ -1546,7 +1546,7 @@ namespace ISYDriver
 
             if (!dev_node.Empty)
             {
-                action = ((double)sp * 2.0).ToString();
+                action = ((double)sp).ToString();
                 m_isy_info.Control(ref dev_node, ref control, ref action);
             }
         }
