@@ -826,28 +826,46 @@ namespace ISYDriver
                     DevicePropertyChangeNotification("SceneStatus", index, percent > 0);
                     
                     break;
-                // Weather readings are pushed to variables rather than through property
-                // notifications. SetVariable has no body, so these calls currently have no effect.
+                // Weather readings are notified to the host and pushed to variables. SetVariable
+                // has no body, so the variable calls currently have no effect.
                 case (node.insteon_type_t.TYPE_WEATHER_MOD):
                     SetVariable("temperature", e.Node.Weather.Temperature.ToString());
+                    DevicePropertyChangeNotification("Temperature", e.Node.Weather.Temperature);
                     SetVariable("temperature_high", e.Node.Weather.TemperatureHigh.ToString());
+                    DevicePropertyChangeNotification("Highs", 0, e.Node.Weather.TemperatureHigh);
                     SetVariable("temperature_low", e.Node.Weather.TemperatureLow.ToString());
+                    DevicePropertyChangeNotification("Lows", 0, e.Node.Weather.TemperatureLow);
                     SetVariable("feels_like", e.Node.Weather.FeelsLike.ToString());
+                    DevicePropertyChangeNotification("ApparentTemperature", e.Node.Weather.FeelsLike);
                     SetVariable("temperature_rate", e.Node.Weather.TemperatureRate.ToString());
+                    DevicePropertyChangeNotification("TemperatureRate", e.Node.Weather.TemperatureRate);
                     SetVariable("humidity", e.Node.Weather.Humidity.ToString());
+                    DevicePropertyChangeNotification("Humidity", e.Node.Weather.Humidity);
                     SetVariable("humidity_rate", e.Node.Weather.HumidityRate.ToString());
+                    DevicePropertyChangeNotification("HumidityRate", e.Node.Weather.HumidityRate);
                     SetVariable("pressure", e.Node.Weather.Pressure.ToString());
+                    DevicePropertyChangeNotification("Pressure", e.Node.Weather.Pressure);
                     SetVariable("pressure_rate", e.Node.Weather.PressureRate.ToString());
+                    DevicePropertyChangeNotification("PressureRate", e.Node.Weather.PressureRate);
                     SetVariable("dew_point", e.Node.Weather.DewPoint.ToString());
+                    DevicePropertyChangeNotification("DewPoint", e.Node.Weather.DewPoint);
                     SetVariable("wind_speed", e.Node.Weather.WindSpeed.ToString());
+                    DevicePropertyChangeNotification("WindSpeed", e.Node.Weather.WindSpeed);
                     SetVariable("average_wind_speed", e.Node.Weather.AvgWindSpeed.ToString());
+                    DevicePropertyChangeNotification("AverageWindSpeed", e.Node.Weather.AvgWindSpeed);
                     SetVariable("wind_direction", e.Node.Weather.WindDirection);
+                    DevicePropertyChangeNotification("WindDirectionText", e.Node.Weather.WindDirection + e.Node.Weather.WindDirectionUnit);
                     SetVariable("average_wind_direction", e.Node.Weather.AvgWindDirection);
                     SetVariable("gust_speed", e.Node.Weather.Gust.ToString());
+                    DevicePropertyChangeNotification("WindGust", e.Node.Weather.Gust);
                     SetVariable("gust_direction", e.Node.Weather.GustDirection);
+                    DevicePropertyChangeNotification("GustDirectionText", e.Node.Weather.GustDirection + e.Node.Weather.GustDirectionUnit);
                     SetVariable("rain_today", e.Node.Weather.Rain.ToString());
+                    DevicePropertyChangeNotification("Rainfall", e.Node.Weather.Rain);
                     SetVariable("light", e.Node.Weather.Light.ToString());
+                    DevicePropertyChangeNotification("Light", e.Node.Weather.Light);
                     SetVariable("light_rate", e.Node.Weather.LightRate.ToString());
+                    DevicePropertyChangeNotification("LightRate", e.Node.Weather.LightRate);
                     break;
             }
         }
