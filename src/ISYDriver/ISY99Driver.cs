@@ -26,7 +26,7 @@ namespace ISYDriver
         #region TRIGGERS
         /// <summary>
         /// Converts each controller trigger into a framework device event. Every event carries
-        /// Address, Reason and Value. The parameters differ by trigger kind, and trigger kinds not
+        /// Address, Reason and Data. The parameters differ by trigger kind, and trigger kinds not
         /// listed in the switch raise nothing.
         /// </summary>
         private void ISYTriggerHandler(object sender, ISYCommon.triggerEventArgs e)
@@ -36,7 +36,7 @@ namespace ISYDriver
 
             args.Add("Address", new ScriptString(e.Address));
             args.Add("Reason", new ScriptString(e.Reason));
-            args.Add("Value", new ScriptString(e.Data));
+            args.Add("Data", new ScriptString(e.Data));
 
             switch (e.Trigger)
             {
@@ -49,7 +49,7 @@ namespace ISYDriver
                     RaiseDeviceEvent(ISYThermostatModeTrigger, par, args);
                     break;
                 case ISY_TRIGGERS.ISY_PROGRAM:
-                    par.Add("Device", e.Address, true);
+                    par.Add("Program", e.Address, true);
                     par.Add("Status", e.Data, true);
                     RaiseDeviceEvent(ISYProgramTrigger, par, args);
                     break;
@@ -62,7 +62,7 @@ namespace ISYDriver
                     break;
                 case ISY_TRIGGERS.ISY_X10:
                     par.Add("Device", e.Address, true);
-                    par.Add("Trigger", e.Data, true);
+                    par.Add("Trigger", e.Reason, true);
                     RaiseDeviceEvent(ISYX10Trigger, par, args);
                     break;
                 // IR events are keyed by the button, taken from Reason, rather than by a device
@@ -77,7 +77,7 @@ namespace ISYDriver
                     RaiseDeviceEvent(ISYELKTrigger, par, args);
                     break;
                 case ISY_TRIGGERS.ISY_FLEX:
-                    par.Add("Flex", e.Data, true);
+                    par.Add("Flex", e.Reason, true);
                     RaiseDeviceEvent(ISYFlexTrigger, par, args);
                     break;
                 case ISY_TRIGGERS.ISY_NTP:
