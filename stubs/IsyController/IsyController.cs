@@ -364,6 +364,7 @@ namespace IsyStandIn
         void Command(string control, string action, string address)
         {
             lock (m_received) m_received.Add(control + " " + action + " " + address);
+            Console.WriteLine("command " + control + " " + action + " [" + address + "]");
             Scene scene = m_scenes.Find(x => x.Address == address);
             List<KeyValuePair<string, string>> events = new List<KeyValuePair<string, string>>();
             lock (m_devices)
@@ -443,6 +444,7 @@ namespace IsyStandIn
         void D2DCommand(string command, string id)
         {
             lock (m_received) m_received.Add(command + " " + id);
+            Console.WriteLine("command " + command + " " + id);
             string[] program = m_programs.Find(p => p[0] == id);
             if (program == null) return;
             program[2] = command == "runelse" ? "31" : "21";
