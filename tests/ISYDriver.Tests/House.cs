@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using CodecoreTechnologies.Elve.DriverFramework;
+using CodecoreTechnologies.Elve.DriverFramework.Scripting;
 using ISYDriver;
 using IsyStandIn;
 using Xunit;
@@ -48,6 +49,11 @@ namespace ISYDriver.Tests
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
             File.WriteAllText(file, File.ReadAllText("house.xml").Replace("<house>", "<house>" + devices));
             return file;
+        }
+
+        public static ScriptNumber Number(double value)
+        {
+            return new ScriptNumber(value);
         }
 
         public static void WaitFor(Func<bool> condition, int seconds = 15)

@@ -2,17 +2,13 @@ using System.Linq;
 using System.Threading;
 using CodecoreTechnologies.Elve.DriverFramework.Scripting;
 using Xunit;
+using static ISYDriver.Tests.House;
 
 namespace ISYDriver.Tests
 {
     public class LightTests
     {
         const string Kitchen = " " + House.Kitchen, Porch = " " + House.Porch;
-
-        static ScriptNumber Number(double value)
-        {
-            return new ScriptNumber(value);
-        }
 
         static double Level(House house, int index)
         {

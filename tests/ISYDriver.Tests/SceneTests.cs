@@ -1,17 +1,13 @@
 using System.Linq;
 using CodecoreTechnologies.Elve.DriverFramework.Scripting;
 using Xunit;
+using static ISYDriver.Tests.House;
 
 namespace ISYDriver.Tests
 {
     public class SceneTests
     {
         const string Evening = " " + House.Evening;
-
-        static ScriptNumber Number(double value)
-        {
-            return new ScriptNumber(value);
-        }
 
         static bool SceneOn(House house)
         {

@@ -3,17 +3,13 @@ using System.Threading;
 using CodecoreTechnologies.Elve.DriverFramework;
 using CodecoreTechnologies.Elve.DriverFramework.Scripting;
 using Xunit;
+using static ISYDriver.Tests.House;
 
 namespace ISYDriver.Tests
 {
     public class ThermostatTests
     {
         const string Thermostat = " " + House.Thermostat;
-
-        static ScriptNumber Number(double value)
-        {
-            return new ScriptNumber(value);
-        }
 
         static double Reading(IScriptArray array)
         {
