@@ -48,7 +48,8 @@ namespace ISYDriver.Tests
                     // The porch relay is on already; the kitchen dimmer now completes the scene.
                     house.Controller.Push("ST 255 \"" + House.Kitchen + "\"");
                     House.WaitFor(() => house.Changes("LightLevels").Any(c => (int)c.Index == 0 && (int)c.Value == 100));
-                    Assert.Equal(tracking.ToString(), house.Driver.SceneStatus[0].ToString());
+                    // Tracking checks the scenes before the light's own notification goes out.
+                    Assert.Equal(tracking, house.Changes("SceneLevels").Any(c => (int)c.Value == 100));
                 }
             }
         }
