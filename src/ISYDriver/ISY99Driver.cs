@@ -813,6 +813,7 @@ namespace ISYDriver
                             break;
                         case("Fan"):
                             DevicePropertyChangeNotification("ThermostatFanModes", index, e.Node.Thermostat.Fan);
+                            DevicePropertyChangeNotification("ThermostatFanModeTexts", index, e.Node.Thermostat.FanModeName);
                             break;
                     }
                     break;

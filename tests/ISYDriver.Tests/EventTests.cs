@@ -71,14 +71,17 @@ namespace ISYDriver.Tests
         }
 
         [Fact]
-        public void AThermostatModeChangeRaisesTheModeEvent()
+        public void AThermostatModeChangeRaisesTheThermostatAndModeEvents()
         {
             using (House house = new House())
             {
                 house.Controller.Push("CLIMD 2 \"" + House.Thermostat + "\"");
-                RaisedDeviceEvent raised = Raised(house, "ISY Thermostat Mode Trigger", "2");
-                Assert.Equal(House.Thermostat, raised.Parameters["Device"]);
-                Assert.Equal("operating mode", raised.Args["Reason"].ToString());
+                foreach (string name in new[] { "ISY Thermostat Trigger", "ISY Thermostat Mode Trigger" })
+                {
+                    RaisedDeviceEvent raised = Raised(house, name, "2");
+                    Assert.Equal(House.Thermostat, raised.Parameters["Device"]);
+                    Assert.Equal("operating mode", raised.Args["Reason"].ToString());
+                }
             }
         }
     }

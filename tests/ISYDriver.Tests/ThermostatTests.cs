@@ -60,18 +60,21 @@ namespace ISYDriver.Tests
         }
 
         [Fact]
-        public void ChangesReportedByTheThermostatAreNotifiedUnderTheBoundPropertiesNames()
+        public void ChangesReportedByTheThermostatNotifyEachBoundPropertyUnderItsOwnName()
         {
             using (House house = new House())
             {
+                house.Controller.Push("CLIFS 7 \"" + House.Thermostat + "\"");
                 house.Controller.Push("CLISPH 150 \"" + House.Thermostat + "\"");
                 house.Controller.Push("CLISPC 160 \"" + House.Thermostat + "\"");
                 House.WaitFor(() => house.Changes("ThermostatCurrentCoolSetpoints").Any(c => (double)c.Value == 80));
                 Assert.Contains(house.Changes("ThermostatCurrentHeatSetpoints"), c => (int)c.Index == 0 && (double)c.Value == 75);
-                foreach (DevicePropertyChange change in house.Driver.PropertyChanges)
-                {
-                    Assert.True(typeof(ISY99Driver).GetProperty(change.PropertyName).IsDefined(typeof(SupportsDriverPropertyBindingAttribute), false), change.PropertyName);
-                }
+                Assert.Contains(house.Changes("ThermostatFanModeTexts"), c => (int)c.Index == 0 && (string)c.Value == "On");
+                string[] bound = typeof(ISY99Driver).GetProperties()
+                    .Where(p => p.Name.StartsWith("Thermostat") && p.IsDefined(typeof(SupportsDriverPropertyBindingAttribute), false))
+                    .Select(p => p.Name).ToArray();
+                string[] notified = house.Driver.PropertyChanges.Select(c => c.PropertyName).Where(n => n.StartsWith("Thermostat")).Distinct().ToArray();
+                Assert.Equal(bound.OrderBy(n => n), notified.OrderBy(n => n));
             }
         }
 
