@@ -1,4 +1,5 @@
 using System.Linq;
+using CodecoreTechnologies.Elve.DriverFramework;
 using CodecoreTechnologies.Elve.DriverFramework.Scripting;
 using Xunit;
 
@@ -47,6 +48,14 @@ namespace ISYDriver.Tests
                 house.Controller.Push("_11 1 \"\" <value>80.5</value><unit>F</unit>");
                 House.WaitFor(() => house.Changes("Temperature").Any(c => (double)c.Value == 80.5));
                 Assert.Equal(80.5, Value(house.Driver.Temperature));
+                // Each bound weather property is notified under its own name.
+                foreach (string name in new[] { "Temperature", "Highs", "Lows", "ApparentTemperature", "TemperatureRate", "Humidity",
+                                                "HumidityRate", "Pressure", "PressureRate", "DewPoint", "WindSpeed", "AverageWindSpeed",
+                                                "WindDirectionText", "WindGust", "GustDirectionText", "Rainfall", "Light", "LightRate" })
+                {
+                    Assert.True(typeof(ISY99Driver).GetProperty(name).IsDefined(typeof(SupportsDriverPropertyBindingAttribute), false), name);
+                    Assert.True(house.Changes(name).Any(), name);
+                }
             }
         }
     }
