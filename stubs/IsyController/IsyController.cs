@@ -366,7 +366,8 @@ namespace IsyStandIn
             lock (m_received) m_received.Add(control + " " + action + " " + address);
             Console.WriteLine("command " + control + " " + action + " [" + address + "]");
             Scene scene = m_scenes.Find(x => x.Address == address);
-            List<KeyValuePair<string, string>> events = new List<KeyValuePair<string, string>>();
+            // Each reported event as { control, action, node }.
+            List<string[]> events = new List<string[]>();
             lock (m_devices)
             {
                 if (scene != null)
@@ -377,7 +378,7 @@ namespace IsyStandIn
                         if (member == null) continue;
                         string level = control == "DON" || control == "DFON" ? m.Value.ToString() : control == "DOF" || control == "DFOF" ? "0" : Level(member, control, "");
                         member.Set("ST", level);
-                        events.Add(new KeyValuePair<string, string>(member.Address, "ST " + level));
+                        events.Add(new[] { "ST", level, member.Address });
                     }
                 }
                 Device d = m_devices.Find(x => x.Address == address);
@@ -388,25 +389,24 @@ namespace IsyStandIn
                         int step = control == "BRT" ? 2 : -2;
                         d.Set("CLISPH", (int.Parse(d.Get("CLISPH", "0")) + step).ToString());
                         d.Set("CLISPC", (int.Parse(d.Get("CLISPC", "0")) + step).ToString());
-                        events.Add(new KeyValuePair<string, string>(address, "CLISPH " + d.Get("CLISPH", "0")));
-                        events.Add(new KeyValuePair<string, string>(address, "CLISPC " + d.Get("CLISPC", "0")));
+                        events.Add(new[] { "CLISPH", d.Get("CLISPH", "0"), address });
+                        events.Add(new[] { "CLISPC", d.Get("CLISPC", "0"), address });
                     }
                     else if (control.StartsWith("CLI"))
                     {
                         d.Set(control, action);
-                        events.Add(new KeyValuePair<string, string>(address, control + " " + action));
+                        events.Add(new[] { control, action, address });
                     }
                 }
                 else if (d != null)
                 {
                     d.Set("ST", Level(d, control, action));
-                    events.Add(new KeyValuePair<string, string>(address, "ST " + d.Get("ST", "0")));
+                    events.Add(new[] { "ST", d.Get("ST", "0"), address });
                 }
             }
-            foreach (KeyValuePair<string, string> e in events)
+            foreach (string[] e in events)
             {
-                string[] parts = e.Value.Split(' ');
-                Send(parts[0], parts[1], e.Key, "");
+                Send(e[0], e[1], e[2], "");
             }
         }
 
