@@ -126,17 +126,13 @@ namespace ISYCommon
 				if (scene.IsMember(address))
 				{
 					bIsMemberOfScene = true;
-					// for each member of "scene", see if it its own on level
-					// the status != node.MemberLevel(address);
+					// for each member of "scene", see if its status
+					// != scene.MemberLevel(member);
 					// if so, then that scene is not active
 					foreach (string member in scene.Members())
 					{
 						n = FindNode(member);
-						// The on-level of the changed device (address) is compared against every
-						// member's status, not each member's own level. A scene whose members use
-						// different on-levels therefore reads as inactive unless they all match
-						// that one value.
-						if (scene.MemberLevel(address).ToString() != n.GetStatus(0))
+						if (scene.MemberLevel(member).ToString() != n.GetStatus(0))
 						{
 							bIsMemberOfScene = false;
 						}
@@ -196,8 +192,7 @@ namespace ISYCommon
 					// leaves the scene state undecidable.
 					if (n.Configured)
 					{
-						// Here each member is compared against its own level in the scene, unlike
-						// CheckForSceneActivated.
+						// Each member is compared against its own level in the scene.
 						if (scene.MemberLevel(n.Address).ToString() != n.GetStatus(0))
 						{
 							newState = 0;

@@ -67,6 +67,24 @@ namespace ISYDriver.Tests
         }
 
         [Fact]
+        public void ASceneIsOnWhenEachMemberIsAtItsOwnLevelInTheScene()
+        {
+            string houseFile = House.WithDevices(
+                "<device address=\"1A 2B 3F 1\" name=\"Garage Light\" type=\"2.42.67.0\" flag=\"128\" ST=\"0\" OL=\"255\"/>" +
+                "<device address=\"1A 2B 40 1\" name=\"Bath Fan\" type=\"2.42.67.0\" flag=\"128\" ST=\"255\" OL=\"255\"/>" +
+                "<scene address=\"23456\" name=\"Away\" flag=\"132\"><member address=\"1A 2B 3F 1\" OL=\"255\"/><member address=\"1A 2B 40 1\" OL=\"0\"/></scene>");
+            using (House house = new House(houseFile: houseFile))
+            {
+                int away = house.Driver.SceneNames[0].ToString() == "Away" ? 0 : 1;
+                house.Driver.TurnOnScene(Number(away));
+                // Checked before SceneInit recomputes every scene, 10 s after the subscription starts.
+                House.WaitFor(() => house.Driver.SceneStatus[away].ToString() == "True", 5);
+                house.Driver.ToggleScene(Number(away));
+                house.WaitForCommand("DOF  23456");
+            }
+        }
+
+        [Fact]
         public void MembersChangingAtTheHouseNotifySceneLevelsAndSceneStatus()
         {
             using (House house = new House())
