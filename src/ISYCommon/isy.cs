@@ -291,14 +291,13 @@ namespace ISYCommon
 			System.Threading.Thread.Sleep(10000);
 			
 			// retries-- tests the old value, so after 20 failed polls the loop ends with retries
-			// at -1, not 0. The timeout message below is printed only when the last allowed poll
-			// succeeds.
+			// at -1.
 			while (!NodesConfigured() && (retries-- != 0))
 			{
 				System.Threading.Thread.Sleep(4500);
 			}
 			
-			if (retries == 0)
+			if (retries < 0)
 			{
 				isy_logger.WriteEntry(isy.ERROR, "ISY scene configuration timeout waiting for nodes to be configured.");
 			}
@@ -2455,9 +2454,8 @@ namespace ISYCommon
 			{
 				Thread.Sleep(m_delay);
 			}
-			// After a timeout the post-decrement leaves retries at -1, so this warning is not
-			// printed.
-			if (retries == 0)
+			// After a timeout the post-decrement leaves retries at -1.
+			if (retries < 0)
 			{
 				isy_logger.WriteEntry(WARNING, "ISY busy timeout waiting for ISY to be idle.");
 			}
@@ -3807,12 +3805,12 @@ namespace ISYCommon
 					{
 						trigger_subscribers(this, new triggerEventArgs( ISY_TRIGGERS.ISY_NTP, "NTP", "Time Update", ISY_Time.ToString(), new node() ));
 						m_isy_time = ISY_Time;
-						// Ticks are 100 ns, so dividing by 1,000,000 gives tenths of seconds, not
-						// seconds. The 50,000,000 threshold is 5 s either way. The ISY time is
+						// Ticks are 100 ns, so the difference is divided by TicksPerSecond. The
+						// 50,000,000 threshold is 5 s. The ISY time is
 						// built as local time from an NTP count, so time zones affect the
 						// difference.
 						long difference = ISY_Time.Ticks - System.DateTime.Now.Ticks;
-						isy_logger.WriteEntry(nal, "Time difference between ISY and computer is " + (difference/1000000).ToString() + " seconds.");
+						isy_logger.WriteEntry(nal, "Time difference between ISY and computer is " + (difference/TimeSpan.TicksPerSecond).ToString() + " seconds.");
 						if (difference > 50000000)
 						{
 							trigger_subscribers(this, new triggerEventArgs( ISY_TRIGGERS.ISY_NTP, "NTP", "ahead", "", new node() ));

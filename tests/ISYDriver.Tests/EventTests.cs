@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using CodecoreTechnologies.Elve.DriverFramework;
 using Xunit;
 
@@ -48,25 +49,37 @@ namespace ISYDriver.Tests
         [Fact]
         public void X10IrElkFlexAndNtpEventsCarryTheirValueInTheDeclaredParameter()
         {
-            using (House house = new House())
+            try
             {
-                house.Controller.Push("_1 3 \"\" [X10] A1/On 0");
-                Assert.Equal("On", Raised(house, "ISY X10 Trigger", "[X10]").Parameters["Trigger"]);
+                using (House house = new House(d => d.LogLevel = 3))
+                {
+                    house.Controller.Push("_1 3 \"\" [X10] A1/On 0");
+                    Assert.Equal("On", Raised(house, "ISY X10 Trigger", "[X10]").Parameters["Trigger"]);
 
-                house.Controller.Push("_1 3 \"\" [IR] 1A Pressed");
-                RaisedDeviceEvent ir = Raised(house, "ISY IR Trigger", "Pressed");
-                Assert.Equal("26", ir.Parameters["Button"]);
-                Assert.Equal("Pressed", ir.Parameters["Trigger"]);
+                    house.Controller.Push("_1 3 \"\" [IR] 1A Pressed");
+                    RaisedDeviceEvent ir = Raised(house, "ISY IR Trigger", "Pressed");
+                    Assert.Equal("26", ir.Parameters["Button"]);
+                    Assert.Equal("Pressed", ir.Parameters["Trigger"]);
 
-                house.Controller.Push("_8 AW \"\"");
-                Assert.Equal("Armed Away", Raised(house, "ISY ELK Trigger", "Armed Away").Parameters["Alarm"]);
+                    house.Controller.Push("_8 AW \"\"");
+                    Assert.Equal("Armed Away", Raised(house, "ISY ELK Trigger", "Armed Away").Parameters["Alarm"]);
 
-                house.Controller.Push("_10 6 \"\" True");
-                Assert.Equal("True", Raised(house, "ISY FLEX Trigger", "").Parameters["Flex"]);
+                    house.Controller.Push("_10 6 \"\" True");
+                    Assert.Equal("True", Raised(house, "ISY FLEX Trigger", "").Parameters["Flex"]);
 
-                string time = new DateTime(1900, 1, 1).AddSeconds(3900000000).ToString();
-                house.Controller.Push("_4 0 \"\" <ntp>3900000000</ntp>");
-                Assert.Equal(time, Raised(house, "ISY NTP Trigger", time).Parameters["Time"]);
+                    // The controller's clock is an hour ahead.
+                    long ntp = (long)(DateTime.Now - new DateTime(1900, 1, 1)).TotalSeconds + 3600;
+                    string time = new DateTime(1900, 1, 1).AddSeconds(ntp).ToString();
+                    house.Controller.Push("_4 0 \"\" <ntp>" + ntp + "</ntp>");
+                    Assert.Equal(time, Raised(house, "ISY NTP Trigger", time).Parameters["Time"]);
+                    Func<string> line = () => house.Driver.Logger.Lines.FirstOrDefault(l => l.Contains("Time difference between ISY and computer is "));
+                    House.WaitFor(() => line() != null);
+                    Assert.InRange(long.Parse(Regex.Match(line(), @"is (-?\d+) seconds").Groups[1].Value), 3590, 3600);
+                }
+            }
+            finally
+            {
+                new ISY99Driver().LogLevel = 2;
             }
         }
 
