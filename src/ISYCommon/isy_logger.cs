@@ -285,26 +285,28 @@ namespace ISYCommon
 		{
 			try
 			{
-				// FileMode.Create overwrites an existing file. A failure is reported only to plain
-				// listeners.
+				// FileMode.Create overwrites an existing file. A failure is logged as an error, so
+				// listeners and clients both hear of it.
 				FileStream	      fs	= new FileStream( fname, FileMode.Create );
 				StreamWriter	  swr	= new StreamWriter( fs );
 
-				for( int i = 0; i <= Events.Count-1; i++ )
+				try
 				{
-                    logEntry l = (logEntry)Events[i];
-                    swr.WriteLine( l.TimeStamp.ToString() + '\t' + " " + l.Message );
+					for( int i = 0; i <= Events.Count-1; i++ )
+					{
+	                    logEntry l = (logEntry)Events[i];
+	                    swr.WriteLine( l.TimeStamp.ToString() + '\t' + " " + l.Message );
+					}
 				}
-
-				swr.Close();
-				fs.Close();
+				finally
+				{
+					swr.Close();
+					fs.Close();
+				}
 			}
 			catch( Exception ex )
 			{
-                if( m_listeners != null )
-                {
-                    m_listeners.DynamicInvoke( new Object[] { "Failed to save Log: " + ex.Message } );
-                }
+                WriteEntry( IL_ERROR, "Failed to save Log: " + ex.Message );
 			}
 
 		}

@@ -247,12 +247,13 @@ namespace ISYCommon
                     // Establish a TCP connection so we can watch for notices...
                     try
                     {
-                        // After 5 connections failures, post a communications error, sleep 5 Minutes, reset
+                        // After 5 connections failures in a row, post a communications error, sleep 5 Minutes, reset
                         // counter and retry...
                         if( errcount++ == 5 )
                         {
                             // Indicate a bad connection to the isy
-                            if( CommErrorSubscriber != null ) CommErrorSubscriber( this );
+                            CommunicationError comm_err = CommErrorSubscriber;
+                            if( comm_err != null ) comm_err( this );
 
                             // Write an alert
                             isy_logger.WriteEntry( ERROR, "ISY Network Communication: Multiple connection failures. Retry in 5 minutes." );
@@ -284,6 +285,7 @@ namespace ISYCommon
                     catch( SocketException ex )
                     {
                         isy_logger.WriteEntry( WARNING, "Subscription Connect: Socket failure " + ex.ErrorCode.ToString() );
+                        s.Close();
                         // A socket failure waits two minutes before the next attempt.
                         Thread.Sleep( 2 * 60000 );
                         continue;
@@ -355,14 +357,19 @@ namespace ISYCommon
 
                     // Subscription established
                     isy_logger.WriteEntry( DEBUG1, "Status update: Subscribed to ISY Messages." );
+                    // Only failures in a row count towards the communications error.
+                    errcount = 0;
                     // Stays true until a read failure, a null read or a failed body read ends this
                     // connection.
                     running = true;
                     ContentLengthFound = false;
 
                     // Notify the status event listener of our good news.
-                    if( StartSceneSubscribers != null )
-                        StartSceneSubscribers.BeginInvoke( this, new System.EventArgs(), null, null );
+                    // BeginInvoke takes a delegate with one target, so each handler is started alone.
+                    StartSceneCheck scene_check = StartSceneSubscribers;
+                    if( scene_check != null )
+                        foreach( StartSceneCheck check in scene_check.GetInvocationList() )
+                            check.BeginInvoke( this, new System.EventArgs(), null, null );
 
                     try
                     {
@@ -514,8 +521,9 @@ namespace ISYCommon
                                         isy_logger.WriteEntry( isy_logger.IL_ISY | isy_logger.IL_DEBUG2, "Received ISY Notice." );
                                         data = new isy.isyEvent( m_isy, m_xml );
 
-                                        // Call the event handler
-                                        if( NotificationSubscribers != null ) NotificationSubscribers( this, new isyEventArgs( data ) );
+                                        // Call the event handler, read once so an unsubscribe in between can't null it
+                                        NotificationEvent notify = NotificationSubscribers;
+                                        if( notify != null ) notify( this, new isyEventArgs( data ) );
                                     }
                                     else
                                         isy_logger.WriteEntry( isy_logger.IL_ISY | isy_logger.IL_DEBUG2, "Not XML data" );
@@ -530,9 +538,10 @@ namespace ISYCommon
                             }
                         }
                     }
-                    catch( WebException ex )
+                    catch( Exception ex ) when( !( ex is ThreadAbortException ) )
                     {
-                        // Drops the socket and returns to the connect step after a 10 s pause.
+                        // A notice that fails to parse or to be handled lands here too. Drops the
+                        // socket and returns to the connect step after a 10 s pause.
                         isy_logger.WriteEntry( ERROR, "ISY network communication connection dropped: " + ex.Message );
 
                         // Wait 10 seconds and try again by dumping the connection and restarting the while loop

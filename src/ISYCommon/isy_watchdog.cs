@@ -15,7 +15,8 @@ namespace ISYCommon
             
             isy_logger.WriteEntry(STATUS, "Watchdog thread started for " + (m_timeout/1000).ToString() + " seconds.");
             
-            // Running reports true only from this point, after the thread has actually begun.
+            // Running reports true only from this point, after the thread has actually begun,
+            // until Shutdown.
             m_ready = true;
 
             while (!m_stopping)
@@ -28,10 +29,12 @@ namespace ISYCommon
                     if (!m_isy.WatchdogEvent.WaitOne(m_timeout, false))
                     {
                         // Subscribers are raised on the watchdog thread, and again on every
-                        // further silent period until a signal arrives.
-                        if (m_timeout_subscribers != null)
+                        // further silent period until a signal arrives. The field is read once,
+                        // so an unsubscribe in between can't null it.
+                        NotificationEvent timeout = m_timeout_subscribers;
+                        if (timeout != null)
                         {
-                            m_timeout_subscribers(this, new isyEventArgs(e));
+                            timeout(this, new isyEventArgs(e));
                         }
                     }
                     else
@@ -103,6 +106,7 @@ namespace ISYCommon
                 m_watchdog_thread.Join(1000);
                 m_watchdog_thread.Abort();
             }
+            m_ready = false;
         }
 
         internal int Timeout

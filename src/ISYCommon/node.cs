@@ -134,6 +134,7 @@ namespace ISYCommon
     private bool m_enabled;         // Is the node enabled?
     private int m_index;            // A place to store off indices for quicker access
     private int m_hash;             // For making that quick comparison, also some states don't have addresses
+    private static Random m_random = new Random();  // One generator for every node's hash
     public thermostat Thermostat;   // provide a place to store thermostat specific information
     public electricity ElectricMeter;
     public weatherbug Weather;      // storage for weather conditions
@@ -845,7 +846,7 @@ namespace ISYCommon
         current_price = (double)0.0;
         channels = 10;  // define the default number of channels to be 10
         // Channel 0 is never used, so channels 1 to 10 map straight to array indices. Raising
-        // Channels does not grow the array, so a channel number above 10 throws.
+        // Channels grows the array to match.
         brultech_data = new BrultechData[channels + 1];  
                           // ignore ch 0, declare 1 - channels accordingly
       }
@@ -853,7 +854,11 @@ namespace ISYCommon
       public int Channels
       {
         get { return channels; }
-        set { channels = value; }
+        set
+        {
+          channels = value;
+          if (channels >= brultech_data.Length) Array.Resize(ref brultech_data, channels + 1);
+        }
       }
 
       public void SetUtilization(int ch, double value, string unit)
@@ -1028,8 +1033,6 @@ namespace ISYCommon
 
     public node()
     {
-      Random r = new Random();
-
       m_flag = 0;
       m_ramp_rate = 0;
       m_on_level = 0;
@@ -1049,10 +1052,9 @@ namespace ISYCommon
       ElectricMeter = new electricity();
       Thermostat = new thermostat();
 
-      // Each node gets a random hash, drawn from a new Random per constructor call. Nodes built in
-      // quick succession can therefore draw the same seed and the same hash. Only this constructor
-      // sets m_hash, so nodes from node(char) all hash to 0.
-      m_hash = r.Next();
+      // Each node gets a random hash, drawn from the one generator that every constructor shares,
+      // so nodes built in quick succession still draw different hashes.
+      lock (m_random) m_hash = m_random.Next();
       m_timestamp = DateTime.Now;
       m_device_class = ISY_DEVICE_CLASS.UNKNOWN;
       m_wattage = 0;
@@ -1072,8 +1074,8 @@ namespace ISYCommon
     }
 
     /// <summary>
-    /// Unlike the default constructor, this one sets the name delimiter, gives slot 0 an ID of -1
-    /// and leaves the hash at 0.
+    /// Unlike the default constructor, this one sets the name delimiter and gives slot 0 an ID of
+    /// -1.
     /// </summary>
     public node(char dlim)
     {
@@ -1109,6 +1111,7 @@ namespace ISYCommon
       // lose the name for that node
       m_value = new int[7];
       m_timestamp = DateTime.Now;
+      lock (m_random) m_hash = m_random.Next();
       Empty = true;
     }
 
@@ -1171,7 +1174,7 @@ namespace ISYCommon
           // Only an address ending in "1" is treated as the main thermostat and gets the full set
           // of seven capability slots. Any other climate node gets one slot. Calling
           // InitializeCapabilities here discards any status, ID or value already set on the node.
-          if ((this.m_address != "") && (m_address.EndsWith("1")))
+          if ((!String.IsNullOrEmpty(this.m_address)) && (m_address.EndsWith("1")))
           {
             this.category = insteon_type_t.TYPE_CLIMATE;
             this.Thermostat.Primary = true;
@@ -1305,22 +1308,21 @@ namespace ISYCommon
     }
 
     /// <summary>
-    /// Equality by == compares addresses, while != and Equals compare the per-instance random hash.
-    /// Because of that, a == b and a != b can both be true at once, and the two operators must not
-    /// be assumed to be inverses. == dereferences both sides, so a null operand throws.
+    /// == and != compare the per-instance random hash, as Equals does, and are each other's
+    /// inverse. A null operand equals only null.
     /// </summary>
     public static bool operator==(node lhs, node rhs)
     {
-      if (lhs.Address == rhs.Address)
+      if (((object)lhs == null) || ((object)rhs == null))
+        return ((object)lhs == (object)rhs);
+      if (lhs.GetHashCode() == rhs.GetHashCode())
         return true;
       return false;
     }
 
     public static bool operator!=(node lhs, node rhs)
     {
-      if (lhs.GetHashCode() == rhs.GetHashCode())
-        return false;
-      return true;
+      return !(lhs == rhs);
     }
 
     public override bool Equals(object obj)
@@ -1458,8 +1460,7 @@ namespace ISYCommon
           break;
         case insteon_type_t.TYPE_ENERGY_MOD:
           double p = (double)this.ElectricMeter.Total;
-          // The label is "W" even though the value comes from Total.
-          st = p.ToString() + "W";
+          st = p.ToString() + "kWh";
           break;
         case insteon_type_t.TYPE_FLEX_MOD:
           st = "false";
@@ -1728,9 +1729,9 @@ namespace ISYCommon
       if (cap >= m_capabilities)
       {
         isy_logger.WriteEntry("*WARNING* Trying to get device capability for (" + this.Name + ") with an invalid capability (" + cap.ToString() + ".");
+        // As in ToString, an invalid capability falls back to 0 after logging.
+        cap = 0;
       }
-      // This logs but does not clamp: a capability between the slot count and the array length
-      // returns a stale or null slot, and one beyond the array throws.
       return (m_st[cap]);
     }
 

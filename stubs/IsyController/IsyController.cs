@@ -128,6 +128,15 @@ namespace IsyStandIn
         {
             m_heartbeat.Dispose();
             m_listener.Stop();
+            Drop();
+        }
+
+        /// <summary>
+        /// Closes every event socket, as the device does when it restarts; a subscriber then has
+        /// to subscribe again.
+        /// </summary>
+        public void Drop()
+        {
             lock (m_subscribers)
             {
                 foreach (Stream s in m_subscribers) s.Close();

@@ -72,6 +72,21 @@ namespace ISYDriver.Tests
         }
 
         [Fact]
+        public void TheSubscriptionComesBackEachTimeTheControllerDropsIt()
+        {
+            using (House house = new House())
+            {
+                // Each new subscription is sent the house again, the thermostat's humidity with it.
+                for (int drop = 1; drop <= 5; drop++)
+                {
+                    int reports = house.Changes("ThermostatCurrentHumidities").Count();
+                    house.Controller.Drop();
+                    House.WaitFor(() => house.Changes("ThermostatCurrentHumidities").Count() > reports, 30);
+                }
+            }
+        }
+
+        [Fact]
         public void GetPropertyGivesADevicesStatusByNameAndOtherwiseTheHostsLookup()
         {
             using (House house = new House())
