@@ -18,10 +18,9 @@ namespace ISYCommon
 		private Thread q_thread;
 
 		/// <summary>
-		/// Static, so every EventQueue instance shares one signal; an Add on any queue wakes all
-		/// loops.
+		/// Each queue has its own signal, so an Add wakes this queue's loop and no other.
 		/// </summary>
-		static private EventWaitHandle wait_on_notice = new AutoResetEvent(false);
+		private EventWaitHandle wait_on_notice = new AutoResetEvent(false);
 
 		/// <summary>
 		/// Combines a level value (low bits 0-3) with a module bit (bit 4 up), here 4 | 512 = 516.

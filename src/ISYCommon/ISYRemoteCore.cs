@@ -386,10 +386,10 @@ namespace ISYCommon
     internal class CommandQueue
     {
         /// <summary>
-        /// The auto-reset event wakes the worker once per Set. Several Adds made before the worker
-        /// wakes are all drained in that single pass.
+        /// The auto-reset event, one per queue, wakes this queue's worker once per Set. Several
+        /// Adds made before the worker wakes are all drained in that single pass.
         /// </summary>
-        private static System.Threading.EventWaitHandle wait_on_notice = new System.Threading.AutoResetEvent(false);
+        private System.Threading.EventWaitHandle wait_on_notice = new System.Threading.AutoResetEvent(false);
         private isy the_isy;
         private System.Collections.ArrayList queue;
         private bool running;

@@ -450,7 +450,7 @@ namespace ISYCommon
 				// KeepAlive off makes each request use its own connection.
 				request.KeepAlive = false;
 				request.Method = "POST";
-				request.ContentType = "text/xml; charset-utf-8";
+				request.ContentType = "text/xml; charset=utf-8";
 				// The Basic credentials are rebuilt from the current username and password on
 				// every request, so a changed password takes effect on the next call.
 				request.Headers.Add("Authorization", Authorize());
@@ -646,7 +646,7 @@ namespace ISYCommon
 		
 		/// <summary>
 		/// Unlike the constructor, Restart wires notices straight to ProcessEvent with no event
-		/// queue, and it does not subscribe SceneInit or FindISY.
+		/// queue. SceneInit and FindISY are subscribed as in the constructor.
 		/// </summary>
 		internal void Restart( string ip)
 		{
@@ -671,6 +671,8 @@ namespace ISYCommon
 			isy_node.Clear();
 			m_subscription  = new isy_subscription(this, ip);
 			m_subscription.notice_subscribers += new NotificationEvent(ProcessEvent);
+			m_subscription.scene_subscribers += new StartSceneCheck(SceneInit);
+			m_subscription.comm_err_subscribers += new CommunicationError(FindISY);
 			isy_logger.WriteEntry(NOTICE, "isy instance reset to initial values.");
 		}
 
@@ -1312,9 +1314,10 @@ namespace ISYCommon
 		{
 			try
 			{
-				// GetISYConfig catches its own parse errors, so this rarely throws. An empty reply
-				// still counts as success and leaves a configuration with null fields.
+				// GetISYConfig catches its own parse errors. An empty or unparsed reply leaves the
+				// features, read last, null, and is retried like a failed query.
 				m_configuration = GetISYConfig();
+				if (m_configuration.features == null) throw new Exception("Empty or unreadable configuration reply.");
 				return false;
 			}
 			catch( Exception e)
@@ -1417,7 +1420,7 @@ namespace ISYCommon
 				catch
 				{
 					isy_logger.WriteEntry(WARNING, "ISY initialization broadcast timeout.");
-					// The socket is left open on this path and on the 100-device path.
+					listener.Close();
 					return "";
 				}
 				
@@ -1431,6 +1434,7 @@ namespace ISYCommon
 						{
 							isy_logger.WriteEntry(ERROR, "ISY initialization failed to locate an ISY on the network.");
 							isy_logger.WriteEntry(DEBUG1, "   After 100 attempts.");
+							listener.Close();
 							return "";
 						}
 					}
@@ -1643,6 +1647,7 @@ namespace ISYCommon
 					{
 					    isy_logger.WriteEntry(ERROR, "ISY REST request to URL, " + url + ", failed with {" + status + "} " + rsp.StatusDescription);
 					}
+					rsp.Close();
 				}
 				else
 				{
@@ -2826,7 +2831,8 @@ namespace ISYCommon
 			Dictionary<string,string> args = new Dictionary<string, string>();
 			
 			args.Add("id", p.id);
-			args.Add("name", p.name);
+			// XMLRequest inserts values as they are, so the name is escaped here.
+			args.Add("name", System.Security.SecurityElement.Escape(p.name));
 			SendRequest("RenameNode", args);
 		}
 
@@ -2834,7 +2840,7 @@ namespace ISYCommon
 		{
 			Dictionary<string, string> args = new Dictionary<string, string>();
 			args.Add("id", p.id);
-			args.Add("name", p.name);
+			args.Add("name", System.Security.SecurityElement.Escape(p.name));
 			SendRequest("RenameGroup", args);
 		}
 		
@@ -3237,17 +3243,15 @@ namespace ISYCommon
 						case "upnpDevice":
 						{                      
 							config.upnpSpecs.upnpDevice = new UPnPInfo();
-							// Value on an element node is null, so utype and version are always
-							// stored as null here.
-							config.upnpSpecs.upnpDevice.utype = node.SelectSingleNode("utype").Value;
-							config.upnpSpecs.upnpDevice.version = node.SelectSingleNode("version").Value;
+							config.upnpSpecs.upnpDevice.utype = node.SelectSingleNode("utype").InnerText;
+							config.upnpSpecs.upnpDevice.version = node.SelectSingleNode("version").InnerText;
 							break;
 						}
 						case "upnpService":
 						{
 							config.upnpSpecs.upnpService = new UPnPInfo();
-							config.upnpSpecs.upnpService.utype = node.SelectSingleNode("utype").Value;
-							config.upnpSpecs.upnpService.version = node.SelectSingleNode("version").Value;
+							config.upnpSpecs.upnpService.utype = node.SelectSingleNode("utype").InnerText;
+							config.upnpSpecs.upnpService.version = node.SelectSingleNode("version").InnerText;
 							break;
 						}
 						default:
@@ -4611,6 +4615,7 @@ namespace ISYCommon
 						try
 						{
 							D2DCommand( cmd.D2DParams);
+							errs = 0;
 						}
 						catch( Exception e)
 						{
@@ -4620,8 +4625,7 @@ namespace ISYCommon
 						}
 						if (errs > 0)
 						{
-							// errs is never reset after an exception, so one failure leads to 5
-							// attempts even if a later send succeeds.
+							// A successful send resets errs and ends the loop; 5 failures give up.
 							if (errs >= 5) break;
 						}
 					}
@@ -4639,6 +4643,7 @@ namespace ISYCommon
 								isy_logger.WriteEntry( WARNING, "ISY network communication failure: missed  status report for device " + 
 										cmd.FullName + ". (" + cmd.Address + ")");
 							}
+							errs = 0;
 						}
 						catch ( Exception e)
 						{
