@@ -1042,6 +1042,12 @@ namespace ISYDriver
         /// </summary>
         public override void StopDriver()
         {
+            // The handlers go first, so no thread of the stopped controller object reaches this
+            // driver again.
+            m_isy_info.node_subscribers -= new NodeUpdate(NodeUpdate);
+            m_isy_info.change_subscribers -= new NodeChange(NodeChange);
+            m_isy_info.trigger_subscribers -= new TriggerEvent(TriggerUpdate);
+            m_isy_info.trigger_subscribers -= new TriggerEvent(ISYTriggerHandler);
             m_isy_info.Stop();
             m_isy_info = null;
             isy_logger.RemoveClient(new isy_logger.EventClientEx(log_handler));
@@ -2088,29 +2094,31 @@ namespace ISYDriver
                 return 0;
             }
 
-            // See if we already have a mapping for this ISY device //
-
-            if (m_mapping.TryGetValue(address, out i))
-            {
-                isy_logger.WriteEntry(DEBUG, "found existing ID " + i.ToString() + " for " + address);
-                // This is a bit test, not an equality test, so any stored ID that contains all of
-                // the type's bits is accepted. With type 0 every stored ID passes, so
-                // GetID(address) always returns the existing mapping when there is one.
-                if ((i & type) != type)
-                {
-                    isy_logger.WriteEntry(ERROR, "Mapping of " + address + " to " + i.ToString() + " is bad. Attempting to fix.");
-                    // The entry is dropped here so the locked block below can assign a fresh ID in
-                    // the requested category.
-                    m_mapping.Remove(address);
-                }
-                else
-                {
-                    return i;
-                }
-            }
-
+            // The lookup and the allocation share one lock, so two threads asking for the same new
+            // address can't both add it.
             lock (id_lock)
             {
+                // See if we already have a mapping for this ISY device //
+
+                if (m_mapping.TryGetValue(address, out i))
+                {
+                    isy_logger.WriteEntry(DEBUG, "found existing ID " + i.ToString() + " for " + address);
+                    // The stored ID's category, its upper 16 bits, must be the type asked for. With
+                    // type 0 every stored ID passes, so GetID(address) always returns the existing
+                    // mapping when there is one.
+                    if ((type != 0) && ((i & ~0xffff) != type))
+                    {
+                        isy_logger.WriteEntry(ERROR, "Mapping of " + address + " to " + i.ToString() + " is bad. Attempting to fix.");
+                        // The entry is dropped here so the block below can assign a fresh ID in
+                        // the requested category.
+                        m_mapping.Remove(address);
+                    }
+                    else
+                    {
+                        return i;
+                    }
+                }
+
                 // Type 0 comes from the address-only overload. It cannot create a mapping, so an
                 // address seen for the first time yields -1. Masking -1 with 0xffff gives index
                 // 65535.
