@@ -57,7 +57,7 @@ namespace ISYDriver.Tests
                     Assert.True(house.Changes(name).Any(), name);
                 }
 
-                // A reading the module reports empty is dropped with its notice; later changes still come.
+                // An empty reading costs the subscription a reconnect, not its thread; later changes still come.
                 house.Controller.Push("_11 1 \"\" <value></value><unit>F</unit>");
                 house.Controller.Push("ST 255 \"" + House.Kitchen + "\"");
                 House.WaitFor(() => house.Changes("LightLevels").Any(c => (int)c.Index == 0 && (int)c.Value == 100), 30);
