@@ -25,7 +25,7 @@ namespace ISYCommon
 		/// <summary>
 		/// Combines a level value (low bits 0-3) with a module bit (bit 4 up), here 4 | 512 = 516.
 		/// </summary>
-		uint DEBUG2 = (uint)ISYCommon.LOG_LEVELS.DEBUG1 | (uint)ISYCommon.LOG_MODULE.EVNT;
+		uint DEBUG1 = (uint)ISYCommon.LOG_LEVELS.DEBUG1 | (uint)ISYCommon.LOG_MODULE.EVNT;
 
 		internal EventQueue(isy i)
 		{
@@ -44,7 +44,7 @@ namespace ISYCommon
 			{
 				queue.Add(evnt);
 			}
-			isy_logger.WriteEntry(DEBUG2, "Event added to queue. Queue size = " + queue.Count);
+			isy_logger.WriteEntry(DEBUG1, "Event added to queue. Queue size = " + queue.Count);
 			the_isy.MaxEventBacklog = queue.Count;
 			// Set after the add so the worker always finds this event when it wakes.
 			wait_on_notice.Set();
@@ -52,7 +52,7 @@ namespace ISYCommon
 
 		internal int Backlog()
 		{
-			isy_logger.WriteEntry(DEBUG2, "The current event backlog is " + queue.Count + " events.");
+			isy_logger.WriteEntry(DEBUG1, "The current event backlog is " + queue.Count + " events.");
 			return queue.Count;
 		}
 
@@ -97,7 +97,7 @@ namespace ISYCommon
 							// event is in flight and Flush keeps waiting.
 							queue.RemoveAt(0);
 						}
-						isy_logger.WriteEntry(DEBUG2, "Event removed from queue. Queue size = " + queue.Count);
+						isy_logger.WriteEntry(DEBUG1, "Event removed from queue. Queue size = " + queue.Count);
 					}
 					// Sent after every drain, including one where flushing skipped all events.
 					the_isy.ProcessEvent(this, new isyEventArgs(new isy.isyEvent(isy.EventTypes.EVENT_QUEUE_EMPTY)));

@@ -395,8 +395,8 @@ namespace ISYCommon
         private bool running;
         private bool flushing;
         private Thread q_thread;
-        private uint NOTICE = 1027u;
-        private uint DEBUG2 = 1028u;
+        private uint NOTICE = isy_logger.IL_CMDQ | isy_logger.IL_NOTICE;
+        private uint DEBUG1 = isy_logger.IL_CMDQ | isy_logger.IL_DEBUG1;
 
         internal CommandQueue(isy i)
         {
@@ -420,7 +420,7 @@ namespace ISYCommon
                 {
                     queue.Add(command);
                 }
-                isy_logger.WriteEntry(DEBUG2, "Command for " + command.FullName + " added to queue. Queue size = " + queue.Count.ToString());
+                isy_logger.WriteEntry(DEBUG1, "Command for " + command.FullName + " added to queue. Queue size = " + queue.Count.ToString());
             the_isy.MaxCommandBacklog = queue.Count;
             wait_on_notice.Set();
         }
@@ -470,7 +470,7 @@ namespace ISYCommon
                         if (!flushing)
                         {
 
-                            isy_logger.WriteEntry(DEBUG2, "Processing Command for "+ cmd.FullName + ". Queue size = " + queue.Count.ToString());
+                            isy_logger.WriteEntry(DEBUG1, "Processing Command for "+ cmd.FullName + ". Queue size = " + queue.Count.ToString());
 
                             the_isy.ProcessCommand(this,cmd);
 
@@ -480,7 +480,7 @@ namespace ISYCommon
 
                         }
 
-                        isy_logger.WriteEntry(DEBUG2, "Command for " + cmd.FullName + " finished and removed from queue. Queue size = "+queue.Count.ToString());
+                        isy_logger.WriteEntry(DEBUG1, "Command for " + cmd.FullName + " finished and removed from queue. Queue size = "+queue.Count.ToString());
                         lock (queue.SyncRoot)
                         {
                             queue.RemoveAt(0);

@@ -810,9 +810,9 @@ namespace ISYCommon
 				get {return t_message;}
 			}
 
-			private uint ERROR = 512;
-			private uint DEBUG2 = 517;
-			private uint DUMP = 519;
+			private uint ERROR = isy_logger.IL_EVNT | isy_logger.IL_ERROR;
+			private uint DEBUG2 = isy_logger.IL_EVNT | isy_logger.IL_DEBUG2;
+			private uint DUMP = isy_logger.IL_EVNT | isy_logger.IL_ALL;
 			
 			private string trigger_string( string t)
 			{

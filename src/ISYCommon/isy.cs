@@ -99,13 +99,13 @@ namespace ISYCommon
         static internal Mutex     busy_lock = new Mutex(false);
         static EventWaitHandle wait_on_status = new AutoResetEvent(false );
 
-        // diagmostic log levels
-        private static uint ERROR    = 16;
-        private static uint WARNING  = 17;
-        private static uint NOTICE   = 19;
-        private static uint DEBUG1   = 20;
-        private static uint DEBUG2   = 21;
-        private static uint DUMP     = 23;
+        // diagnostic log levels
+        private static uint ERROR    = isy_logger.IL_ISY | isy_logger.IL_ERROR;
+        private static uint WARNING  = isy_logger.IL_ISY | isy_logger.IL_WARNING;
+        private static uint NOTICE   = isy_logger.IL_ISY | isy_logger.IL_NOTICE;
+        private static uint DEBUG1   = isy_logger.IL_ISY | isy_logger.IL_DEBUG1;
+        private static uint DEBUG2   = isy_logger.IL_ISY | isy_logger.IL_DEBUG2;
+        private static uint DUMP     = isy_logger.IL_ISY | isy_logger.IL_ALL;
 
 		/// <summary>
 		/// Called for each UPDATE event while scene tracking is on. It recomputes the on/off state
@@ -3439,12 +3439,12 @@ namespace ISYCommon
 		/// </summary>
 		internal void ProcessEvent(object sender, isyEventArgs evnt)
 		{
-			// Log levels 513 to 517 are used here instead of the class constants.
-			uint          ual = 513;
-			uint          wal = 514;
-			uint          nal = 515;
-			uint          d1  = 516;
-			uint          d2  = 517;
+			// Event log levels, where the class constants log as the ISY source.
+			uint          warning = isy_logger.IL_EVNT | isy_logger.IL_WARNING;
+			uint          status  = isy_logger.IL_EVNT | isy_logger.IL_STATUS;
+			uint          notice  = isy_logger.IL_EVNT | isy_logger.IL_NOTICE;
+			uint          d1  = isy_logger.IL_EVNT | isy_logger.IL_DEBUG1;
+			uint          d2  = isy_logger.IL_EVNT | isy_logger.IL_DEBUG2;
 			isy.isyEvent  e = evnt.Notice;
 			
 			if (e.Type == isy.EventTypes.NONE) return;
@@ -3456,11 +3456,11 @@ namespace ISYCommon
 			}
 			catch( Exception ex)
 			{
-				isy_logger.WriteEntry( ual, "ISY Status Event Check: " + ex.Message);
+				isy_logger.WriteEntry( warning, "ISY Status Event Check: " + ex.Message);
 			}
 			if (e.Message != "")
 			{
-				isy_logger.WriteEntry( wal, e.Message);
+				isy_logger.WriteEntry( status, e.Message);
 			}
 			
 			switch (e.Type)
@@ -3495,7 +3495,7 @@ namespace ISYCommon
 				case isy.EventTypes.UPDATE_SETPOINT:
 					n = e.getNode;
 
-					isy_logger.WriteEntry(ual, "Generic Setpoint event.");
+					isy_logger.WriteEntry(warning, "Generic Setpoint event.");
 					isy_logger.WriteEntry(d1, "Notify subscribers of setpoint trigger event.");
 					
 					// set point number 2 is the heat sp, 3 is the cool sp
@@ -3814,7 +3814,7 @@ namespace ISYCommon
 						// built as local time from an NTP count, so time zones affect the
 						// difference.
 						long difference = ISY_Time.Ticks - System.DateTime.Now.Ticks;
-						isy_logger.WriteEntry(nal, "Time difference between ISY and computer is " + (difference/TimeSpan.TicksPerSecond).ToString() + " seconds.");
+						isy_logger.WriteEntry(notice, "Time difference between ISY and computer is " + (difference/TimeSpan.TicksPerSecond).ToString() + " seconds.");
 						if (difference > 50000000)
 						{
 							trigger_subscribers(this, new triggerEventArgs( ISY_TRIGGERS.ISY_NTP, "NTP", "ahead", "", new node() ));
@@ -3842,7 +3842,7 @@ namespace ISYCommon
 					// report covers the burst since the last one.
 					if (CurEventBacklog > ThresholdEventBacklog)
 					{
-						isy_logger.WriteEntry(wal, "Event queue backlog: " + CurEventBacklog.ToString() +
+						isy_logger.WriteEntry(status, "Event queue backlog: " + CurEventBacklog.ToString() +
 																		". Max backlog since start: " + MaxEventBacklog.ToString());
 						CurEventBacklog = 0;
 					}
@@ -3851,7 +3851,7 @@ namespace ISYCommon
 				case isy.EventTypes.COMMAND_QUEUE_EMPTY:
 					if (CurCommandBacklog > ThresholdCommandBacklog)
 					{
-						isy_logger.WriteEntry(wal, "Command queue backlog: " + CurCommandBacklog.ToString() +
+						isy_logger.WriteEntry(status, "Command queue backlog: " + CurCommandBacklog.ToString() +
 																		". Max backlog since start: " + MaxCommandBacklog.ToString());
 						CurCommandBacklog = 0;
 					}
@@ -3864,7 +3864,7 @@ namespace ISYCommon
 					break;
 				
 				default:
-					isy_logger.WriteEntry(ual, "ISY Message: type " + e.Type.ToString() + " is not supported.");
+					isy_logger.WriteEntry(warning, "ISY Message: type " + e.Type.ToString() + " is not supported.");
 					break;
 			}
 		}

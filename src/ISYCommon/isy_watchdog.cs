@@ -6,8 +6,8 @@ namespace ISYCommon
     {
         #region local objects
 
-        static uint STATUS = 18;
-        static uint DEBUG1 = 20;
+        static uint STATUS = isy_logger.IL_ISY | isy_logger.IL_STATUS;
+        static uint DEBUG1 = isy_logger.IL_ISY | isy_logger.IL_DEBUG1;
         
         void watchdog()
         {

@@ -16,10 +16,10 @@ namespace ISYDriver
         private static string Version = " ALPHA ";
         private static string BuildDate = "02/01/2011";
 
-        static uint ERROR=0;
-        static uint WARNING=1;
-        static uint NOTICE=3;
-        static uint DEBUG=4;
+        static uint ERROR=isy_logger.IL_ERROR;
+        static uint WARNING=isy_logger.IL_WARNING;
+        static uint NOTICE=isy_logger.IL_NOTICE;
+        static uint DEBUG=isy_logger.IL_DEBUG1;
 
         private const int ISY_CONNECTING = 5;
 
@@ -1990,33 +1990,32 @@ namespace ISYDriver
         
         #region LOG HANDLER
         /// <summary>
-        /// Maps the numeric levels used by the shared logger onto the framework logger. 0 is fatal,
-        /// 1 is a warning, 2 and 3 are info, and 4 or above is debug. The class constants ERROR,
-        /// WARNING, NOTICE and DEBUG are 0, 1, 3 and 4.
+        /// Maps the levels used by the shared logger onto the framework logger. An error is fatal,
+        /// a warning is a warning, status and notice are info, and the debug levels are debug.
         /// </summary>
         internal void log_handler(uint level, string msg)
         {
             switch (level)
             {
-                case 0:
+                case isy_logger.IL_ERROR:
                     Logger.Fatal(msg);
                     break;
-                case 1:
+                case isy_logger.IL_WARNING:
                     Logger.Warning(msg);
                     break;
-                case 2:
+                case isy_logger.IL_STATUS:
                     Logger.Info(msg);
                     break;
-                case 3:
+                case isy_logger.IL_NOTICE:
                     Logger.Info(msg);
                     break;
-                case 4:
+                case isy_logger.IL_DEBUG1:
                     Logger.Debug(msg);
                     break;
-                case 5:
+                case isy_logger.IL_DEBUG2:
                     Logger.Debug(msg);
                     break;
-                case 6:
+                case isy_logger.IL_DEBUG3:
                     Logger.Debug(msg);
                     break;
                 default:
