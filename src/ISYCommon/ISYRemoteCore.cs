@@ -157,7 +157,7 @@ namespace ISYCommon
         /// <summary>
         /// Same as the five-argument constructor, with the trigger instance supplied by the caller.
         /// </summary>
-        internal triggerEventArgs (ISY_TRIGGERS trigger, string address, string reason, string data, node device, string intance)
+        internal triggerEventArgs (ISY_TRIGGERS trigger, string address, string reason, string data, node device, string instance)
         {
             m_trigger = trigger;
             m_trigger_name = Name;
@@ -165,7 +165,7 @@ namespace ISYCommon
             m_trigger_reason = reason;
             m_trigger_data = data;
             m_trigger_node = device;
-            m_trigger_instance = intance;
+            m_trigger_instance = instance;
         }
 
         internal string Reason

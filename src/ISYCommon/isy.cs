@@ -2899,8 +2899,8 @@ namespace ISYCommon
 				node        new_node;
 				String      id, name, parent;
 				bool        isFolder;
-				Hashtable   table_a = new Hashtable();
-				Hashtable   table_b = new Hashtable();
+				Hashtable   folders = new Hashtable();
+				Hashtable   parents = new Hashtable();
 
 				data = xmlDoc.FirstChild;
 				// The first child holds the key shared by all programs; D2DCommand sends it back
@@ -2931,7 +2931,7 @@ namespace ISYCommon
 					}
 					if (isFolder)
 					{
-						table_a.Add(id,name);
+						folders.Add(id,name);
 					}
 				}
 				foreach (XmlNode node in all_children)
@@ -2961,7 +2961,7 @@ namespace ISYCommon
 					{
 						// A parent that comes later in the list, or is missing, stores a null
 						// name; repeated ids throw.
-						table_b.Add( id, table_a[parent]);
+						parents.Add( id, folders[parent]);
 					}
 				}
 				foreach (XmlNode program in all_children)
@@ -2983,12 +2983,12 @@ namespace ISYCommon
 						}
 						else if (child.Name == "parent")
 						{
-							if (table_a[child.InnerText] != null)
+							if (folders[child.InnerText] != null)
 							{
-								new_node.Folder = (string)table_a[child.InnerText];
-								if (table_b[child.InnerText] != null)
+								new_node.Folder = (string)folders[child.InnerText];
+								if (parents[child.InnerText] != null)
 								{
-									new_node.ParentFolder = (string)table_b[child.InnerText];
+									new_node.ParentFolder = (string)parents[child.InnerText];
 								}
 							}
 						}

@@ -2352,9 +2352,9 @@ namespace ISYCommon
       // The third type field holds the hardware version, with the major part in the high nibble
       // and the minor part in the low nibble. For example, 0x41 = 65 gives "V4.1". The type must
       // have at least three fields, or this throws.
-      int mayor = ((Int32.Parse(x[2]) & 0xf0) >> 4);
+      int major = ((Int32.Parse(x[2]) & 0xf0) >> 4);
       int minor = (Int32.Parse(x[2]) & 0x0f);
-      string ver = " V" + mayor.ToString() + "." + minor.ToString();
+      string ver = " V" + major.ToString() + "." + minor.ToString();
 
       if (x[0] == "0")		// Controller
       {

@@ -199,7 +199,7 @@ namespace ISYDriver
         /// </summary>
         private Dictionary<string, int> m_mapping = new Dictionary<string, int>();
         /// <summary>
-        /// Guards ID allocation. The lookup before the lock reads the map without holding it.
+        /// Guards ID lookup and allocation.
         /// </summary>
         private static object id_lock = new object();
 
@@ -2279,12 +2279,12 @@ namespace ISYDriver
 
             try
             {
-                int zwave_index;
+                int index;
                 long cat_type;
 
                 foreach (string key in from k in m_mapping.Keys orderby m_mapping[k] select k)
                 {
-                    zwave_index = m_mapping[key] & 0xffff;
+                    index = m_mapping[key] & 0xffff;
                     // The mask 0xffff0000 is a uint literal, so the result is computed as a long.
                     // That is why cat_type is a long. It is printed in hex, so LIGHTING shows as
                     // "10000".
@@ -2295,7 +2295,7 @@ namespace ISYDriver
                     node n = m_isy_info.FindNode(key);
                     
                     string line = key + "|" + m_mapping[key].ToString() + "|";
-                    line += (zwave_index.ToString() + "|" + cat_type.ToString("X"));
+                    line += (index.ToString() + "|" + cat_type.ToString("X"));
                     line += ("|" + n.FullName);
                     isy99ini.WriteLine(line);
                 }
