@@ -555,7 +555,7 @@ namespace ISYCommon
             {
                 // Reached through Shutdown's Abort. The runtime re-raises the abort when this
                 // block ends, so the thread finishes.
-                isy_logger.WriteEntry( isy_logger.IL_ISY | isy_logger.IL_DEBUG1, "Subscribe: Caught abort: " + ex.Message.ToString() );
+                isy_logger.WriteEntry( isy_logger.IL_ISY | isy_logger.IL_DEBUG1, "Subscribe: Caught abort: " + ex.Message );
             }
         }
     }

@@ -46,7 +46,7 @@ namespace ISYCommon
                 }
                 catch (ThreadAbortException a)
                 {
-                    isy_logger.WriteEntry(DEBUG1, "Watchdog: Caught abort: " + a.Message.ToString());
+                    isy_logger.WriteEntry(DEBUG1, "Watchdog: Caught abort: " + a.Message);
                 }
             }
         }

@@ -340,12 +340,12 @@ namespace ISYCommon
       private string th_off_address;    // Available address to turn off
       public thermostat()
       {
-        th_temp = (double)0.0;
-        th_value = (double)0.0;
-        th_setpoint = (double)0.0;
-        th_heatsetpoint = (double)0.0;
-        th_coolsetpoint = (double)0.0;
-        th_humidity = (double)0.0;
+        th_temp = 0.0;
+        th_value = 0.0;
+        th_setpoint = 0.0;
+        th_heatsetpoint = 0.0;
+        th_coolsetpoint = 0.0;
+        th_humidity = 0.0;
         th_mode = 0;
         th_fan = 0;
         th_heat_cool_call = 0;
@@ -357,7 +357,7 @@ namespace ISYCommon
       #region variables
       public double Temperature
       {
-        get { return (double) th_temp; }
+        get { return th_temp; }
         set 
         { 
           th_value = value;
@@ -369,32 +369,32 @@ namespace ISYCommon
       }
       public double Humidity
       {
-        get { return (double) th_humidity; }
+        get { return th_humidity; }
         set { th_humidity = value; }
       }
       public double SetPoint
       {
         // Setpoints are stored raw and halved on read, unlike Temperature, which halves on write.
         // A raw 140 reads back as 70. Any code that writes a setpoint must write the raw value.
-        get { return (double) th_setpoint / 2; }
+        get { return th_setpoint / 2; }
         set { th_setpoint = value; }
       }
 
       public double HeatSetPoint
       {
-        get { return (double) th_heatsetpoint / 2; }
+        get { return th_heatsetpoint / 2; }
         set { th_heatsetpoint = value; }
       }
       
       public double CoolSetPoint
       {
-        get { return (double) th_coolsetpoint / 2; }
+        get { return th_coolsetpoint / 2; }
         set { th_coolsetpoint = value; }
       }
 
       public int Mode
       {
-        get { return (int) th_mode; }
+        get { return th_mode; }
         set { th_mode = value; }
       }
 
@@ -428,7 +428,7 @@ namespace ISYCommon
       
       public int Fan
       {
-        get { return (int) th_fan; }
+        get { return th_fan; }
         set { th_fan = value; }
       }
 
@@ -450,7 +450,7 @@ namespace ISYCommon
 
       public int HeatCoolState
       {
-        get { return (int) th_heat_cool_call; }
+        get { return th_heat_cool_call; }
         set { th_heat_cool_call = value; }
       }
 
@@ -838,12 +838,12 @@ namespace ISYCommon
 
       public electricity()
       {
-        total = (double)0.0;
-        watts = (double)0.0;
-        volts = (double)0.0;
-        current = (double)0.0;
-        base_price = (double)0.0;
-        current_price = (double)0.0;
+        total = 0.0;
+        watts = 0.0;
+        volts = 0.0;
+        current = 0.0;
+        base_price = 0.0;
+        current_price = 0.0;
         channels = 10;  // define the default number of channels to be 10
         // Channel 0 is never used, so channels 1 to 10 map straight to array indices. Raising
         // Channels grows the array to match.
@@ -1372,11 +1372,11 @@ namespace ISYCommon
         case insteon_type_t.TYPE_KEYPAD:
         case insteon_type_t.TYPE_X10:
         case insteon_type_t.TYPE_A10:
-          if (m_st[(int) capability] == "0")
+          if (m_st[capability] == "0")
           {
             st = "Off";
           }
-          else if (m_st[(int) capability] == "255")
+          else if (m_st[capability] == "255")
           {
             st = "On";
           }
@@ -1384,7 +1384,7 @@ namespace ISYCommon
           {
             // Int32.Parse throws on any value that is not an integer string, and nothing in this
             // method catches it, so a dimmer-like node holding text status throws out of ToString.
-            int l = Int32.Parse(m_st[(int) capability]);
+            int l = Int32.Parse(m_st[capability]);
             // Converts a 0-255 level to a percent: 0.39215686 is 100/255, so 128 becomes
             // round(50.196) = 50 and 254 becomes 100. The exact strings "0" and "255" are handled
             // above as Off and On, so only the values in between reach here.
@@ -1395,11 +1395,11 @@ namespace ISYCommon
         case insteon_type_t.TYPE_RELAY:
         case insteon_type_t.TYPE_IRRIGATION:
         case insteon_type_t.TYPE_KEYPAD_RELAY:
-          if (m_st[(int) capability] == "0")
+          if (m_st[capability] == "0")
           {
             st = "Off";
           }
-          else if (m_st[(int) capability] == "255")
+          else if (m_st[capability] == "255")
           {
             st = "On";
           }
@@ -1409,25 +1409,25 @@ namespace ISYCommon
           }
           break;
         case insteon_type_t.TYPE_PROGRAM:
-          if (m_st[(int) capability] == "21")
+          if (m_st[capability] == "21")
           {
             st = "True";
           }
-          else if (m_st[(int) capability] == "22")
+          else if (m_st[capability] == "22")
           {
             st = "Running True";
           }
-          else if (m_st[(int) capability] == "31")
+          else if (m_st[capability] == "31")
           {
             st = "False";
           }
-          else if (m_st[(int) capability] == "33")
+          else if (m_st[capability] == "33")
           {
             st = "Running False";
           }
           else
           {
-            st = m_st[(int) capability] + " means?";
+            st = m_st[capability] + " means?";
           }
           break;
         case insteon_type_t.TYPE_CONTROLLER:
@@ -1441,11 +1441,11 @@ namespace ISYCommon
         case insteon_type_t.TYPE_EZO4:
         case insteon_type_t.TYPE_EZIO2X4:
         case insteon_type_t.TYPE_EZIO8SA:
-          if (m_st[(int) capability] == "0")
+          if (m_st[capability] == "0")
           {
             st = "Off";
           }
-          else if (m_st[(int) capability] == "255")
+          else if (m_st[capability] == "255")
           {
             st = "On";
           }
@@ -1455,11 +1455,11 @@ namespace ISYCommon
           }
           break;
         case insteon_type_t.TYPE_WEATHER_MOD:
-          double t = ((double)this.Weather.Temperature);
+          double t = this.Weather.Temperature;
           st = t.ToString() + this.Weather.TemperatureUnit;
           break;
         case insteon_type_t.TYPE_ENERGY_MOD:
-          double p = (double)this.ElectricMeter.Total;
+          double p = this.ElectricMeter.Total;
           st = p.ToString() + "kWh";
           break;
         case insteon_type_t.TYPE_FLEX_MOD:
@@ -1474,7 +1474,7 @@ namespace ISYCommon
             case isy_thermostat_cap_t.ISY_TH_TEMPERATURE:
               if (this.Thermostat.Primary)
               {
-                double a = (double)this.Thermostat.Temperature;
+                double a = this.Thermostat.Temperature;
                 // The "#.#" format drops a leading zero, so a temperature of 0 renders as just
                 // "°".
                 st = a.ToString("#.#") + "°";
@@ -1494,7 +1494,7 @@ namespace ISYCommon
             case isy_thermostat_cap_t.ISY_TH_HUMIDITY:
               if (this.Thermostat.Primary)
               {
-                st = ((double)this.Thermostat.Humidity).ToString("#.#") + "%";
+                st = this.Thermostat.Humidity.ToString("#.#") + "%";
               }
               else
               {
@@ -1504,7 +1504,7 @@ namespace ISYCommon
             case isy_thermostat_cap_t.ISY_TH_HEATSETPOINT:
               if (this.Thermostat.Primary)
               {
-                st = ((double)this.Thermostat.HeatSetPoint).ToString("#.#") + "°";
+                st = this.Thermostat.HeatSetPoint.ToString("#.#") + "°";
               }
               else
               {
@@ -1514,7 +1514,7 @@ namespace ISYCommon
             case isy_thermostat_cap_t.ISY_TH_COOLSETPOINT:
               if (this.Thermostat.Primary)
               {
-                st = ((double)this.Thermostat.CoolSetPoint).ToString("#.#") + "°";
+                st = this.Thermostat.CoolSetPoint.ToString("#.#") + "°";
               }
               else
               {
@@ -1549,11 +1549,11 @@ namespace ISYCommon
           }
           break;
         case insteon_type_t.TYPE_CLIMATE_SUB:
-          if (m_st[(int)capability] == "0")
+          if (m_st[capability] == "0")
           {
             st = "Off";
           }
-          else if (m_st[(int)capability] == "255")
+          else if (m_st[capability] == "255")
           {
             st = "On";
           }
@@ -1590,14 +1590,14 @@ namespace ISYCommon
           break;
         case insteon_type_t.TYPE_INTEGER_VARIABLE:
         case insteon_type_t.TYPE_STATE_VARIABLE:
-          st = m_st[(int) capability];
+          st = m_st[capability];
           break;
         case insteon_type_t.TYPE_UNKNOWN:
-          st = m_st[(int) capability];
+          st = m_st[capability];
           isy_logger.WriteEntry("ISY internal node " + this.Name + " (" + this.Address + ") of type " + (Category.ToString()) + " is unknown.");
           break;
         default:
-          st = this.m_st[(int) capability];
+          st = this.m_st[capability];
           isy_logger.WriteEntry("ISY internal error category " + (Category.ToString()) + " string converstion not defined.");
           break;
       }
@@ -1758,7 +1758,7 @@ namespace ISYCommon
           if (cap == (int)(isy_thermostat_cap_t.ISY_TH_TEMPERATURE))
           {
             // Getting new temperature reading
-            this.Thermostat.Temperature = (double)double.Parse((value));
+            this.Thermostat.Temperature = double.Parse(value);
             // The halved temperature is what ends up in the status string. m_value holds it
             // rounded by Convert.ToInt32, which uses banker's rounding, so 72.5 becomes 72.
             m_st[cap] = this.Thermostat.Temperature.ToString();
@@ -1766,20 +1766,20 @@ namespace ISYCommon
           }
           else if (cap == (int)(isy_thermostat_cap_t.ISY_TH_HUMIDITY))
           {
-            this.Thermostat.Humidity = (double)double.Parse((value));
+            this.Thermostat.Humidity = double.Parse(value);
             m_st[cap] = this.Thermostat.Humidity.ToString();
             this.m_value[cap] = Convert.ToInt32(this.Thermostat.Humidity);
           }
           else if (cap == (int)(isy_thermostat_cap_t.ISY_TH_HEATSETPOINT))
           {
-            this.Thermostat.HeatSetPoint = (double)double.Parse((value));
+            this.Thermostat.HeatSetPoint = double.Parse(value);
             // HeatSetPoint reads back halved, so a raw "140" becomes status "70" and value 70.
             m_st[cap] = this.Thermostat.HeatSetPoint.ToString();
             this.m_value[cap] = Convert.ToInt32(this.Thermostat.HeatSetPoint);
           }
           else if (cap == (int)(isy_thermostat_cap_t.ISY_TH_COOLSETPOINT))
           {
-            this.Thermostat.CoolSetPoint = (double)double.Parse((value));
+            this.Thermostat.CoolSetPoint = double.Parse(value);
             m_st[cap] = this.Thermostat.CoolSetPoint.ToString();
             this.m_value[cap] = Convert.ToInt32(this.Thermostat.CoolSetPoint);
           }
@@ -1873,13 +1873,13 @@ namespace ISYCommon
 
     public int ThermostatMode
     {
-      get { return (int)this.Thermostat.Mode; }
+      get { return this.Thermostat.Mode; }
       set { this.Thermostat.Mode = value; }
     }
 
     public int FanMode
     {
-      get { return (int)this.Thermostat.Fan; }
+      get { return this.Thermostat.Fan; }
       set { this.Thermostat.Fan = value; }
     }
 
@@ -1952,7 +1952,7 @@ namespace ISYCommon
             s = "N/A";
             break;
           case insteon_type_t.TYPE_WEATHER_MOD:
-            double a = (double)this.Weather.TemperatureHigh;
+            double a = this.Weather.TemperatureHigh;
             s = a.ToString() + this.Weather.TemperatureHighUnit;
             break;
           case insteon_type_t.TYPE_ENERGY_MOD:
@@ -1997,7 +1997,7 @@ namespace ISYCommon
             s = "N/A";
             break;
           case insteon_type_t.TYPE_WEATHER_MOD:
-            double a = (double)this.Weather.TemperatureLow;
+            double a = this.Weather.TemperatureLow;
             s = a.ToString() + this.Weather.TemperatureLowUnit;
             break;
           case insteon_type_t.TYPE_ENERGY_MOD:

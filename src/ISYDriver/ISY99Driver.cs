@@ -1510,7 +1510,7 @@ namespace ISYDriver
 
             if (!dev_node.Empty)
             {
-                action = (string)Mode.ToString();
+                action = Mode.ToString();
                 m_isy_info.Control(ref dev_node, ref control, ref action);
             }
         }
@@ -1533,7 +1533,7 @@ namespace ISYDriver
 
             if (!dev_node.Empty)
             {
-                action = (string)mode.ToString();
+                action = mode.ToString();
                 m_isy_info.Control(ref dev_node, ref control, ref action);
             }
         }
