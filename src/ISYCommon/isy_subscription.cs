@@ -518,7 +518,7 @@ namespace ISYCommon
                                         isy_logger.WriteEntry( DUMP, "m_xml = " + m_xml );
 
                                         // Process it.
-                                        isy_logger.WriteEntry( isy_logger.IL_ISY | isy_logger.IL_DEBUG2, "Received ISY Notice." );
+                                        isy_logger.WriteEntry( DEBUG2, "Received ISY Notice." );
                                         data = new isy.isyEvent( m_isy, m_xml );
 
                                         // Call the event handler, read once so an unsubscribe in between can't null it
@@ -526,7 +526,7 @@ namespace ISYCommon
                                         if( notify != null ) notify( this, new isyEventArgs( data ) );
                                     }
                                     else
-                                        isy_logger.WriteEntry( isy_logger.IL_ISY | isy_logger.IL_DEBUG2, "Not XML data" );
+                                        isy_logger.WriteEntry( DEBUG2, "Not XML data" );
                                 }
                                 // Reset after every blank line, so a recorded length applies to
                                 // one body only.
@@ -555,7 +555,7 @@ namespace ISYCommon
             {
                 // Reached through Shutdown's Abort. The runtime re-raises the abort when this
                 // block ends, so the thread finishes.
-                isy_logger.WriteEntry( isy_logger.IL_ISY | isy_logger.IL_DEBUG1, "Subscribe: Caught abort: " + ex.Message );
+                isy_logger.WriteEntry( DEBUG1, "Subscribe: Caught abort: " + ex.Message );
             }
         }
     }
