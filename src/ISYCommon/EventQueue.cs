@@ -25,7 +25,7 @@ namespace ISYCommon
 		/// <summary>
 		/// Combines a level value (low bits 0-3) with a module bit (bit 4 up), here 4 | 512 = 516.
 		/// </summary>
-		uint DEBUG1 = (uint)ISYCommon.LOG_LEVELS.DEBUG1 | (uint)ISYCommon.LOG_MODULE.EVNT;
+		uint DEBUG1 = isy_logger.IL_EVNT | isy_logger.IL_DEBUG1;
 
 		internal EventQueue(isy i)
 		{
